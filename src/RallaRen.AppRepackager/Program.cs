@@ -134,11 +134,11 @@ namespace RallaRen.AppRepackager
         /// </summary>
         private static void RepackageAC30CSConfigurationFile()
         {
-            var zipFile = new FileInfo(configurationLocation);
+            var configFile = new FileInfo(configurationLocation);
             Console.ForegroundColor = ConsoleColor.Magenta;
             Console.WriteLine("Changing Package Configuration file..." + Environment.NewLine);
             Console.ForegroundColor = ConsoleColor.White;
-            Util.ChangeConfigFile(zipFile.FullName);
+            Util.ChangeConfigFile(configFile.FullName);
         }
 
         /// <summary>
