@@ -260,9 +260,9 @@ namespace RallaRen.AppRepackager
         {
             var item = string.Empty;
             using (var fileStream = new FileStream(fileLocation, FileMode.Open))
-            using (var fileLocationSteamReader = new StreamReader(fileStream))
+            using (var reader = new StreamReader(fileStream))
             {
-                item = fileLocationSteamReader.ReadToEnd();
+                item = reader.ReadToEnd();
             }
             ModifiedMessage(fileLocation);
             item = ChangeFile(item, "<Setting name=\"ClientId\" value=\"[^\"]*\"", Program.clientID, "<Setting name=\"ClientId\" value=\"{0}\"");
@@ -272,9 +272,9 @@ namespace RallaRen.AppRepackager
             item = ChangeFile(item, "<Setting name=\"StorageConnectionString\" value=\"[^\"]*\"", Program.StorageConnectionString, "<Setting name=\"StorageConnectionString\" value=\"{0}\"");
             item = ChangeFile(item, "<Setting name=\"SqlConnectionString\" value=\"[^\"]*\"", Program.SqlConnectionString, "<Setting name=\"SqlConnectionString\" value=\"{0}\"");
             item = ChangeFile(item, " thumbprint=\"[^\"]*\"", Program.Thumbprint, " thumbprint=\"{0}\"");
-            using (var fileStream = new StreamWriter(fileLocation))
+            using (var writer = new StreamWriter(fileLocation))
             {
-              fileStream.Write(item);
+              writer.Write(item);
             }
             Console.Write(Environment.NewLine);
         }
@@ -289,9 +289,9 @@ namespace RallaRen.AppRepackager
         {
             var item = string.Empty;
             using (var fileStream = new FileStream(fileLocation, FileMode.Open))
-            using (var fileLocationSteamReader = new StreamReader(fileStream))
+            using (var reader = new StreamReader(fileStream))
             {
-                item = fileLocationSteamReader.ReadToEnd();
+                item = reader.ReadToEnd();
             }
             ModifiedMessage(fileLocation);
             item = ChangeFile(item, "<add key=\"ClientId\" value=\"[^\"]*\"", Program.clientID, "<add key=\"ClientId\" value=\"{0}\"");
@@ -300,9 +300,9 @@ namespace RallaRen.AppRepackager
             item = ChangeFile(item, "<add key=\"AutoClassifierServiceUrl\" value=\"[^\"]*\"", Program.AutoClassifierServiceUrl, "<add key=\"AutoClassifierServiceUrl\" value=\"{0}\"");
             item = ChangeFile(item, "<add key=\"SPOnlineUrl\" value=\"[^\"]*\"", Program.SPOnlineUrl, "<add key=\"SPOnlineUrl\" value=\"{0}\"");
             item = ChangeFile(item, "<add key=\"HostedAppHostNameOverride\" value=\"[^\"]*\"", Program.hostedAppHostNameOverride, "<add key=\"HostedAppHostNameOverride\" value=\"{0}\"");
-            using (var fileStream = new StreamWriter(fileLocation))
+            using (var writer = new StreamWriter(fileLocation))
             {
-                fileStream.Write(item);
+                writer.Write(item);
             }
             Console.Write(Environment.NewLine);
         }
@@ -314,15 +314,15 @@ namespace RallaRen.AppRepackager
         {
             var item = string.Empty;
             using (var fileStream = new FileStream(fileLocation, FileMode.Open))
-            using (var fileLocationSteamReader = new StreamReader(fileStream))
+            using (var reader = new StreamReader(fileStream))
             {
-                item = fileLocationSteamReader.ReadToEnd();
+                item = reader.ReadToEnd();
             }
             ModifiedMessage(fileLocation);
             item = ChangeFile(item, "<add key=\"hostUrl\" value=\"[^\"]*\"", Program.hostedAppHostNameOverride, "<add key=\"hostUrl\" value=\"{0}\"");
-            using (var fileStream = new StreamWriter(fileLocation))
+            using (var writer = new StreamWriter(fileLocation))
             {
-                fileStream.Write(item);
+                writer.Write(item);
             }
             Console.Write(Environment.NewLine);
         }
