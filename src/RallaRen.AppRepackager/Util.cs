@@ -146,25 +146,23 @@ namespace RallaRen.AppRepackager
         private static void ChangeWebConfigFile(ZipArchive archive)
         {
             var item = archive.Entries.First(x => x.Name == "Web.config");
-            string itemContent, itemFullName, configLabell;
+            string itemContent, itemFullName, configLabel;
             using (var reader = new StreamReader(item.Open()))
             {
                 itemContent = reader.ReadToEnd();
             }
             itemFullName = item.FullName;
             ModifiedMessage(itemFullName);
-            configLabell = "";
             if (!string.IsNullOrEmpty(Program.clientIDLabel))
-                configLabell = string.Format("<add key=\"{0}\" ",Program.clientIDLabel);
+                configLabel = string.Format("<add key=\"{0}\" ",Program.clientIDLabel);
             else
-                configLabell = "<add key=\"ClientId\" ";
-            itemContent = ChangeFile(itemContent, configLabell + "value=\"[^\"]*\"", Program.clientID, configLabell + "value=\"{0}\"");
-            configLabell = "";
+                configLabel = "<add key=\"ClientId\" ";
+            itemContent = ChangeFile(itemContent, configLabel + "value=\"[^\"]*\"", Program.clientID, configLabel + "value=\"{0}\"");
             if (!string.IsNullOrEmpty(Program.clientSecretIDLabel))
-                configLabell = string.Format("<add key=\"{0}\" ",Program.clientSecretIDLabel);
+                configLabel = string.Format("<add key=\"{0}\" ",Program.clientSecretIDLabel);
             else
-                configLabell = "<add key=\"ClientSecret\" ";
-            itemContent = ChangeFile(itemContent, configLabell + "value=\"[^\"]*\"", Program.clientSecretID, configLabell + "value=\"{0}\"");
+                configLabel = "<add key=\"ClientSecret\" ";
+            itemContent = ChangeFile(itemContent, configLabel + "value=\"[^\"]*\"", Program.clientSecretID, configLabel + "value=\"{0}\"");
             itemContent = ChangeFile(itemContent, "<add key=\"HostedAppHostNameOverride\" value=\"[^\"]*\"", Program.hostedAppHostNameOverride, "<add key=\"HostedAppHostNameOverride\" value=\"{0}\"");
             itemContent = ChangeFile(itemContent, "<add key=\"Microsoft.ServiceBus.ConnectionString\" value=\"[^\"]*\"", Program.ServiceBusConnectionString, "<add key=\"Microsoft.ServiceBus.ConnectionString\" value=\"{0}\"");
             itemContent = ChangeFile(itemContent, "<add key=\"Microsoft.TableStorage.ConnectionString\" value=\"[^\"]*\"", Program.TableStorageConnectionString, "<add key=\"Microsoft.TableStorage.ConnectionString\" value=\"{0}\"");
