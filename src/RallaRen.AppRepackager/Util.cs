@@ -55,7 +55,7 @@ namespace RallaRen.AppRepackager
                 }
                 else
                 {
-                    SkipedMessage(itemFullName);
+                    SkippedMessage(itemFullName);
                 }
                 Console.Write(Environment.NewLine);
             }
@@ -91,7 +91,7 @@ namespace RallaRen.AppRepackager
                 }
                 else
                 {
-                    SkipedMessage(itemFullName);
+                    SkippedMessage(itemFullName);
                 }
                 Console.Write(Environment.NewLine);
             }
@@ -206,7 +206,7 @@ namespace RallaRen.AppRepackager
             }
             else
             {
-                SkipedMessage(itemFullName);
+                SkippedMessage(itemFullName);
             }
             Console.Write(Environment.NewLine);
         }
@@ -242,7 +242,7 @@ namespace RallaRen.AppRepackager
                 }
                 else
                 {
-                    SkipedMessage(itemFullName);
+                    SkippedMessage(itemFullName);
                 }
                 Console.Write(Environment.NewLine);
             }
@@ -354,7 +354,7 @@ namespace RallaRen.AppRepackager
             Console.ForegroundColor = ConsoleColor.White;
         }
 
-        private static void SkipedMessage(string fileName)
+        private static void SkippedMessage(string fileName)
         {
             Console.ForegroundColor = ConsoleColor.Yellow;
             Console.WriteLine("Skiped file: " + fileName);
