@@ -90,7 +90,7 @@ namespace RallaRen.AppRepackager
                 Console.ForegroundColor = ConsoleColor.Yellow;
                 Console.WriteLine("Stack Trace: {0}" + Environment.NewLine, ex.StackTrace);
                 Console.ForegroundColor = ConsoleColor.White;
-                Console.WriteLine("Press \"y\" for retry or any key to quit." + Environment.NewLine, ex.StackTrace);
+                Console.WriteLine("Press \"y\" for retry or any key to quit." + Environment.NewLine);
                 if (Console.ReadKey().KeyChar == 'y')
                 {
                     Main(new string[] { });
