@@ -67,14 +67,14 @@ namespace RallaRen.AppRepackager
         private static void ChangeFeaturesFiles(ZipArchive archive)
         {
             string itemContent = string.Empty, itemFullName = string.Empty;
-            var FeaturesFiles = archive.Entries.Where(x => x.Name.EndsWith(".xml") && x.Name.Contains("feature")).ToList();
-            if (!FeaturesFiles.Any())
+            var featuresFiles = archive.Entries.Where(x => x.Name.EndsWith(".xml") && x.Name.Contains("feature")).ToList();
+            if (!featuresFiles.Any())
             {
                 NotFoundMessage("feature");
                 return;
             }
 
-            foreach (var item in FeaturesFiles)
+            foreach (var item in featuresFiles)
             {
                 itemFullName = item.FullName;
                 using (var reader = new StreamReader(item.Open()))
