@@ -194,9 +194,9 @@ namespace RallaRen.AppRepackager
                 itemContent = reader.ReadToEnd();
             }
             itemFullName = item.FullName;
-            var serverAddress = Regex.IsMatch(itemContent, Program.serverAddressToBeReplaced);
-            var appRedirectUrl = Regex.IsMatch(itemContent, " buildAppRedirectUrl\\(\"[^\"]*\",");
-            if (serverAddress || appRedirectUrl)
+            var hasServerAddress = Regex.IsMatch(itemContent, Program.serverAddressToBeReplaced);
+            var hasAppRedirectUrl = Regex.IsMatch(itemContent, " buildAppRedirectUrl\\(\"[^\"]*\",");
+            if (hasServerAddress || hasAppRedirectUrl)
             {
                 ModifiedMessage(itemFullName);
                 itemContent = ChangeFile(itemContent, Program.serverAddressToBeReplaced, Program.newServerAddress, "{0}");
